@@ -83,6 +83,13 @@ public class SaverTests
         st = Settings.Load();
         Assert.Equal(1f, st.DensityScale);
         Assert.Equal(30f, st.SceneSeconds);
+        // Cancel closes the dialog and saves nothing.
+        f = (SettingsForm)HanukkahSaver.Program.MakeForm(new string[0]);
+        f.Show();
+        f.Controls[0].Controls.OfType<NumericUpDown>().First().Value = 2m;
+        ((Button)f.CancelButton).PerformClick();
+        Assert.True(f.IsDisposed);
+        Assert.Equal(1f, Settings.Load().DensityScale);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using HanukkahSetup;
 using Microsoft.Win32;
 using Xunit;
@@ -19,16 +20,23 @@ public class SetupTests : IDisposable
     public SetupTests() { Directory.CreateDirectory(tmp); }
     public void Dispose() { Directory.Delete(tmp, true); }
 
-    // The elevated run as RunElevated starts it (mode, log, exe, then the .scr for install),
-    // through the Windows stand-ins, in its own folder and registry.
-    int Elevated(string exe, string mode, string scr = null)
+    // A program of setup's, through the Windows stand-ins, in its own folder and registry.
+    Process Start(string exe, string args)
     {
-        string args = "\"" + exe + "\" " + mode + " \"" + Log + "\" \"" + exe + "\"" + (scr == null ? "" : " \"" + scr + "\"");
-        var psi = new ProcessStartInfo(Path.GetFullPath(Path.Combine(Bin, "../../../../stubs/windows")), args) { UseShellExecute = false };
+        var psi = new ProcessStartInfo(Path.GetFullPath(Path.Combine(Bin, "../../../../stubs/windows")), "\"" + exe + "\" " + args) { UseShellExecute = false };
         psi.EnvironmentVariables["TMPDIR"] = tmp;
         psi.EnvironmentVariables["HOME"] = tmp;
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(tmp, "reg");
-        using (Process p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
+        return Process.Start(psi);
+    }
+
+    // The elevated run as RunElevated starts it: mode, log, exe, then the .scr for install.
+    int Elevated(string exe, string mode, string scr = null)
+    {
+        using (Process p = Start(exe, mode + " \"" + Log + "\" \"" + exe + "\"" + (scr == null ? "" : " \"" + scr + "\"")))
+        {
+            p.WaitForExit(); return p.ExitCode;
+        }
     }
 
     string Scr { get { return Path.Combine(tmp, "FestivalOfLights.scr"); } }
@@ -63,13 +71,30 @@ public class SetupTests : IDisposable
     public void UninstallRemovesTheScrTheEntryAndTheFolder()
     {
         Assert.Equal(0, Install());
-        string installed = Path.Combine(tmp, "FestivalOfLightsSaver/FestivalOfLightsSetup.exe");
-        Assert.Equal(0, Elevated(installed, "/elevated-uninstall"));
-        Assert.False(File.Exists(Scr));
-        Assert.False(File.Exists(Entry));
-        // The folder goes a few seconds later, once the setup that runs from it has exited.
-        for (int i = 0; i < 100 && Directory.Exists(Path.GetDirectoryName(installed)); i++) Thread.Sleep(100);
-        Assert.False(Directory.Exists(Path.GetDirectoryName(installed)));
+        string installed = Path.Combine(tmp, "FestivalOfLightsSaver/FestivalOfLightsSetup.exe"), dir = Path.GetDirectoryName(installed);
+        // The dialog that started the uninstall runs from the folder until it is closed, and
+        // Windows keeps a folder that a running program was started from.
+        using (Process dialog = Start(installed, "/uninstall"))
+        {
+            Assert.Equal(0, Elevated(installed, "/elevated-uninstall"));
+            Assert.False(File.Exists(Scr));
+            Assert.False(File.Exists(Entry));
+            Thread.Sleep(3000);
+            Assert.True(Directory.Exists(dir));
+            dialog.Kill();
+        }
+        // The folder goes a few seconds after the dialog is closed.
+        for (int i = 0; i < 100 && Directory.Exists(dir); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(dir));
+    }
+
+    [Fact]
+    public void CloseButtonClosesTheDialog()
+    {
+        var f = new SetupForm(true);
+        f.Show();
+        ((Button)f.CancelButton).PerformClick();
+        Assert.True(f.IsDisposed);
     }
 
     [Fact]

@@ -74,9 +74,9 @@ namespace HanukkahSaver
         public static int Night(float t, out float since)
         {
             // The cycle is nine nights of 6 s, so 54 s. The last 6 s clamp to night 8, which holds
-            // with all candles lit. Taking t modulo 10000 first keeps float precision at large
-            // times.
-            float n = Mod(t % 10000f, NIGHT * 9);
+            // with all candles lit. Taking t modulo 9990 (185 cycles) first keeps float precision
+            // at large times without a jump in the cycle.
+            float n = Mod(t % 9990f, NIGHT * 9);
             // Example: n = 13 gives k = 3 and since = 1. When n >= 48, k stays 8 and since grows
             // up to 12.
             int k = Math.Min(8, (int)Math.Floor((double)(n / NIGHT)) + 1); since = n - (k - 1) * NIGHT; return k;

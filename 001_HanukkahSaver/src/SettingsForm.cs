@@ -29,7 +29,7 @@ namespace HanukkahSaver
             FlowLayoutPanel buttons = new FlowLayoutPanel();
             buttons.FlowDirection = FlowDirection.RightToLeft; buttons.AutoSize = true;
             buttons.Dock = DockStyle.Fill; buttons.Margin = new Padding(0, 12, 0, 0);
-            Button cancel = new Button(); cancel.Text = "Cancel"; cancel.DialogResult = DialogResult.Cancel;
+            Button cancel = new Button(); cancel.Text = "Cancel"; cancel.Click += delegate { Close(); };
             Button ok = new Button(); ok.Text = "OK";
             buttons.Controls.Add(cancel); buttons.Controls.Add(ok);
             page.Controls.Add(buttons); page.SetColumnSpan(buttons, 2);

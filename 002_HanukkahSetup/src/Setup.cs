@@ -131,8 +131,9 @@ namespace HanukkahSetup
             Registry.LocalMachine.DeleteSubKeyTree(Paths.UninstallKey, false);
             if (Directory.Exists(Paths.AppDir))
             {
-                // The setup exe may be running this; delete its folder a few seconds later.
-                Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + Paths.AppDir + "\"") { CreateNoWindow = true, UseShellExecute = false });
+                // The setup exe may be running this, and the dialog that started it runs from there
+                // until it is closed; retry the delete every two seconds, for up to ten minutes.
+                Process.Start(new ProcessStartInfo("cmd.exe", "/c for /l %i in (1,1,300) do (ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + Paths.AppDir + "\" & if not exist \"" + Paths.AppDir + "\" exit)") { CreateNoWindow = true, UseShellExecute = false });
             }
         }
     }
@@ -250,6 +251,8 @@ namespace HanukkahSetup
             close = new Button();
             close.Text = "Close"; close.AutoSize = true; close.MinimumSize = new Size(84, 0);
             close.DialogResult = DialogResult.Cancel;
+            // DialogResult only closes a modal dialog, and Main runs this one modeless.
+            close.Click += delegate { Close(); };
             primary = new Button();
             // Labelled Reinstall when the .scr already sits in the system folder.
             primary.Text = uninstall ? "Uninstall" : (File.Exists(Paths.SystemScr) ? "Reinstall" : "Install");
