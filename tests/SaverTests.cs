@@ -13,7 +13,8 @@ using Xunit;
 
 public class SaverTests
 {
-    const string Key = @"Software\FestivalOfLightsSaver";
+    // Setup's uninstall deletes this key, so the saver keeps its settings under the same one.
+    const string Key = HanukkahSetup.Paths.SettingsKey;
 
     static bool Finite(float v) { return !float.IsNaN(v) && !float.IsInfinity(v); }
 
