@@ -79,7 +79,7 @@ namespace HanukkahSaver
             float n = Mod(t % 9990f, NIGHT * 9);
             // Example: n = 13 gives k = 3 and since = 1. When n >= 48, k stays 8 and since grows
             // up to 12.
-            int k = Math.Min(8, (int)Math.Floor((double)(n / NIGHT)) + 1); since = n - (k - 1) * NIGHT; return k;
+            int k = Math.Min(8, (int)Math.Floor(n / NIGHT) + 1); since = n - (k - 1) * NIGHT; return k;
         }
 
         // weighted pick between the kinds
@@ -107,12 +107,11 @@ namespace HanukkahSaver
         // Timeline: crossfades between scenes at the end of each clip
         public void Timeline(double t, out int scene, out float local, out float blend)
         {
-            float len = sceneLen;
             // Scenes cycle 0, 1, 2. Blend rises from 0 to 1 over the last TRANS seconds of a clip
             // and is 0 before that.
-            double seg = Math.Floor(t / len); scene = (int)(seg % 3);
-            local = (float)(t - seg * len);
-            blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0;
+            double seg = Math.Floor(t / sceneLen); scene = (int)(seg % 3);
+            local = (float)(t - seg * sceneLen);
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0;
         }
 
         // ---------------- palette --------
@@ -307,10 +306,10 @@ namespace HanukkahSaver
         }
         int SceneQuilt(bool toB, float t, float lt)
         {
-            float A = Aspect, sp = 1f * 0.235f * dens;
+            float A = Aspect, sp = 0.235f * dens;
             // Grid covers width 2*A and height 2 with spacing sp. Both counts round up so the
             // edges are filled.
-            int nc = (int)Math.Ceiling(2 * A / sp), nr = (int)Math.Ceiling(2 * 1f / sp);
+            int nc = (int)Math.Ceiling(2 * A / sp), nr = (int)Math.Ceiling(2f / sp);
             int n = nc * nr;
             Ensure(n);
             Pose[] B = toB ? b : a;
@@ -444,7 +443,7 @@ namespace HanukkahSaver
             float period = 9f + 8f * Hash(i, 26);
             // A new cycle index gives a new hash seed ch, so whether a flip happens, and its
             // direction, is decided again each period.
-            float cyc = t / period + Hash(i, 27) * 7f; int ci = (int)Math.Floor((double)cyc); float ct = cyc - ci; int ch = ci * 7919 + i * 31; // varied phase per instance so the spins stagger instead of synchronizing
+            float cyc = t / period + Hash(i, 27) * 7f; int ci = (int)Math.Floor(cyc); float ct = cyc - ci; int ch = ci * 7919 + i * 31; // varied phase per instance so the spins stagger instead of synchronizing
             float cd = (3f + 1.5f * Hash(ch, 28)) / period; // length of the flip within the period
             // About 30% of cycles flip. The flip eases through one full 2*pi turn, so the pose is
             // continuous at both ends.
