@@ -324,19 +324,19 @@ namespace HanukkahSaver
                 V3 home = new V3((cxi - (nc - 1) * 0.5f) * sp, (cyi - (nr - 1) * 0.5f) * sp, 0f);
                 float dird = home.Len / diag; // 0 at center .. 1 in the corners
                 int star = StarCell(home);
-                bool head = star > 0;                               // cells inside the star
+                bool inStar = star > 0;                             // cells inside the star
                 bool spark = star == 0 && Hash(i, 61) > 0.86f;     // a few bright twinkles
                 // a ripple travels across the grid
                 float beat = Beat(t - home.Len * 0.6f);
                 float fp = (home.X + A) / (2 * A);
                 float s1 = Sin(fp * 6 - t * 1.0 + home.Y * 1.7), c1 = Cos(fp * 6 - t * 1.0 + home.Y * 1.7);
-                float star2 = spark ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0;
-                grid.P = home + new V3(0, 0.02f * s1, (head ? 0.12f : 0) + 0.08f * s1 + 0.05f * beat);
+                float twinkle = spark ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0;
+                grid.P = home + new V3(0, 0.02f * s1, (inStar ? 0.12f : 0) + 0.08f * s1 + 0.05f * beat);
                 // Rotation about z would only spin the piece in the screen plane, so only y and x
                 // wobble are applied.
                 grid.R = Q.Axis(new V3(0, 1, 0), -0.3f * c1) * Q.Axis(new V3(1,0,0), 0.1f*Sin(t*0.5+i));  // don't spin about view z (plane rotation = invisible)
-                grid.S = 0.105f / dens * (head ? (1.04f + 0.08f * beat) : (0.92f + 0.12f * star2));
-                grid.Glow = head ? 0.45f + 0.50f * beat : 0.15f + 0.90f * star2;
+                grid.S = 0.105f / dens * (inStar ? (1.04f + 0.08f * beat) : (0.92f + 0.12f * twinkle));
+                grid.Glow = inStar ? 0.45f + 0.50f * beat : 0.15f + 0.90f * twinkle;
                 grid.A = 0;
                 // Tint code is 2 × category + 0.85. Inside cells use category 2 or 1, sparks 4,
                 // and the rest 3. TintScale later fades the 0.85 remainder.
